@@ -1,0 +1,271 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using Melnolio.Common.Domain.DataBase.Repositories;
+using Melnolio.Common.Infrastructure.DataBase.Extensions;
+using Melnolio.Common.Primitives.Entity;
+using Melnolio.Common.Primitives.Pagination;
+
+namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
+
+public abstract class DbRepository<
+    TDbContext,
+    TEntityId,
+    TEntity
+>(TDbContext dbContext) : IDbRepository<TEntityId, TEntity>
+    where TDbContext : BaseDbContext<TDbContext>
+    where TEntityId : IEquatable<TEntityId>,
+    IComparable<TEntityId>,
+    ISpanFormattable,
+    IUtf8SpanFormattable
+    where TEntity : class, IAbstractEntity<TEntityId>
+{
+    public async Task<(TEntity entity, UpsertStatus status)> ForceUpdate(
+        TEntityId entityId,
+        Func<TEntity> factory,
+        Action<TEntity> updater,
+        Func<TEntity, bool>? predicate = null,
+        CancellationToken cancellationToken = default)
+    {
+        // The row lock is held until the surrounding transaction ends, so concurrent callers on
+        // the same id are serialized on the update path. A missing row cannot be locked, so two
+        // callers may both reach the create path.
+        var entity = await FindForUpdate(q => q.Id.Equals(entityId), cancellationToken);
+        if (entity is null)
+        {
+            // Create path
+            entity = factory();
+            // A factory returning null fails here, before anything is added to the context.
+            ArgumentNullException.ThrowIfNull(entity);
+            // A null result means this insert won. A non-null result is a row another transaction
+            // inserted with the same key first. It is then updated under its row lock instead of
+            // failing the call.
+            var maybeInserted = await AddAndFindConcurrentEntity(entity, q => q.Id.Equals(entityId), cancellationToken);
+            if (maybeInserted is not null)
+            {
+                // unique violation lost the race → perform atomic update on winner
+                var res = await UpdateExisting(maybeInserted, updater, predicate, cancellationToken);
+                // The status is Updated or Unchanged, never Created, because the row already
+                // existed.
+                return res;
+            }
+
+            return (entity, UpsertStatus.Created);
+        }
+
+        // Update path
+        var updated = await UpdateExisting(entity, updater, predicate, cancellationToken);
+        return updated;
+    }
+
+    /// <summary>
+    /// The constructor parameter is captured once into the backing field on first access.
+    /// </summary>
+    [field: AllowNull][MaybeNull] private TDbContext DbContext => field ??= dbContext;
+
+    public async Task<TEntity?> FindForUpdate(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
+    {
+        return await DbSet
+            .AsTracking()
+            .ForUpdate()
+            .FirstOrDefaultAsync(predicate, cancellationToken);
+    }
+
+    public async Task<TEntity> UpdateExistingOrThrow(
+        TEntityId key,
+        Action<TEntity> updater,
+        CancellationToken cancellationToken = default)
+    {
+        var entity = await DbSet
+            .AsTracking()
+            .ForUpdate()
+            .FirstOrDefaultAsync(q => q.Id.Equals(key), cancellationToken);
+        if (entity is not null)
+        {
+            updater(entity);
+            // Saving happens only after the updater ran on the locked, tracked entity.
+            await DbContext.SaveChangesAsync(cancellationToken);
+            return entity;
+        }
+
+        throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(
+            typeof(TEntity).Name,
+            key.ToString()
+            );
+    }
+
+    public async Task<bool> UpdateWithPredicateAsync(
+        TEntityId key,
+        Func<TEntity, Task<bool>> predicate,
+        Action<TEntity> updater,
+        CancellationToken cancellationToken = default)
+    {
+        var entity = await DbSet
+            .AsTracking()
+            .ForUpdate()
+            .FirstOrDefaultAsync(q => q.Id.Equals(key), cancellationToken);
+        // When the entity is missing or the predicate returns false, nothing is saved and false is
+        // returned. Both cases look the same to the caller.
+        if (entity is not null && await predicate(entity))
+        {
+            updater(entity);
+            await DbContext.SaveChangesAsync(cancellationToken);
+            return true;
+        }
+
+        return false;
+    }
+
+    public async Task<TProjection?> TryGetProjectedReadonly<TProjection>(
+        TEntityId key,
+        Expression<Func<TEntity, TProjection>> selector,
+        CancellationToken cancellationToken = default)
+    {
+        var result = await DbSet.AsNoTracking()
+            .AsQueryable()
+            .Where(q => q.Id.Equals(key))
+            .Select(selector)
+            .FirstOrDefaultAsync(cancellationToken);
+        return result;
+    }
+
+    public async Task<TProjection> GetProjectedReadonlyOrThrow<TProjection>(
+        TEntityId key,
+        Expression<Func<TEntity, TProjection>> selector,
+        CancellationToken cancellationToken = default)
+    {
+        var result = await DbSet.AsNoTracking()
+                         .AsQueryable()
+                         .Where(q => q.Id.Equals(key))
+                         .Select(selector)
+                         .FirstOrDefaultAsync(cancellationToken)
+                     ?? throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(typeof(TEntity).Name, key.ToString());
+        return result;
+    }
+
+    public Task<TEntity?> TryGetAsReadonly(TEntityId key, CancellationToken cancellationToken = default)
+    {
+        var result = DbSet.AsNoTracking()
+            .AsQueryable()
+            .Where(q => q.Id.Equals(key))
+            .FirstOrDefaultAsync(cancellationToken);
+        return result;
+    }
+
+    public async Task<TEntity> GetAsReadonlyOrThrow(TEntityId key, CancellationToken cancellationToken = default)
+    {
+        var result = await DbSet.AsNoTracking()
+                         .AsQueryable()
+                         .Where(q => q.Id.Equals(key))
+                         .FirstOrDefaultAsync(cancellationToken)
+                     ?? throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(typeof(TEntity).Name, key.ToString());
+        return result;
+    }
+
+    public async Task<ICollection<TEntity>> GetManyAsReadonly(IEnumerable<TEntityId> keys, CancellationToken cancellationToken = default)
+    {
+        // An incoming read-only collection is used as-is, so duplicates are passed through. Any
+        // other sequence is deduplicated into a set. The query never returns the same row twice
+        // either way.
+        var keysSet = keys is IReadOnlyCollection<TEntityId> set ? set : keys.ToHashSet();
+        var result = await DbSet.AsNoTracking()
+            .AsQueryable()
+            .Where(q => keysSet.Contains(q.Id))
+            .ToListAsync(cancellationToken);
+
+        return result;
+    }
+
+    public async Task<ICollection<TEntity>> GetAllByQueryAsReadonly(
+        KeySetPaginationQuery<TEntityId> query,
+        CancellationToken cancellationToken = default)
+    {
+        var q = DbSet.AsNoTracking().AsQueryable();
+
+        if (query.LastSeenId is { } id)
+        {
+            // The cursor filter always keeps ids greater than the last seen one, even when the
+            // order is descending. Paging descending with a cursor therefore moves toward larger
+            // ids.
+            q = q.Where(e => e.Id.CompareTo(id) > 0);
+        }
+
+        // Any value other than Asc sorts descending.
+        q = query.Order switch
+        {
+            OrderDirection.Asc => q.OrderBy(e => e.Id),
+            _ => q.OrderByDescending(e => e.Id),
+        };
+
+        q = q.Take(query.Limit);
+
+        var result = await q.ToListAsync(cancellationToken);
+        return result;
+    }
+
+    public async Task<MaterializedPaginationResult<TEntityId, TEntity>> GetAllByQueryAsMaterialized(
+        KeySetPaginationQuery<TEntityId> query,
+        CancellationToken cancellationToken = default)
+    {
+        // Normalization happens before the query so that the page size compared against the limit
+        // below is the effective one.
+        var normalized = query.Normalize();
+        var items = await GetAllByQueryAsReadonly(normalized, cancellationToken);
+        // A full page sets the cursor to its last id; a short page means the end and yields
+        // default. When the row count is an exact multiple of the limit, one extra call returns an
+        // empty page.
+        var nextCursor = items.Count == normalized.Limit ? items.Last().Id : default;
+        return new MaterializedPaginationResult<TEntityId, TEntity>(
+            items,
+            new KeySetPaginationResult<TEntityId>
+            {
+                Limit = normalized.Limit,
+                Order = normalized.Order,
+                NextCursor = nextCursor,
+            }
+            );
+    }
+
+    public DbSet<TEntity> DbSet => DbContext.Set<TEntity>();
+
+    private async Task<TEntity?> AddAndFindConcurrentEntity(
+        TEntity entity,
+        Expression<Func<TEntity, bool>> predicate,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await AddAsync(entity, cancellationToken: cancellationToken);
+            return null;
+        }
+        // 23505=unique_violation, 23P01=exclusion_violation
+        catch (DbUpdateException ex) when (
+            ex is { InnerException: Npgsql.PostgresException { SqlState: "23505" or "23P01" } pg })
+        {
+            // get the existing one
+            var existing = await FindForUpdate(predicate, cancellationToken);
+            return existing;
+        }
+    }
+
+
+    public async Task<(TEntity entity, UpsertStatus status)> UpdateExisting(
+        TEntity entity,
+        Action<TEntity> updater,
+        Func<TEntity, bool>? predicate,
+        CancellationToken cancellationToken = default)
+    {
+        // Returns Unchanged without calling the updater or saving when the predicate rejects the
+        // entity. The row lock taken earlier is still held.
+        if (predicate is not null && !predicate(entity))
+        {
+            return (entity, UpsertStatus.Unchanged);
+        }
+
+        updater(entity);
+
+        await DbContext.SaveChangesAsync(cancellationToken);
+
+        return (entity, UpsertStatus.Updated);
+    }
+}
