@@ -83,8 +83,8 @@ internal static class NpgsqlPolygonConverterExtensions
     }
 
     /// <summary>
-    /// Besides mapping polygons, this also removes every NpgsqlTsVector property from the model, so
-    /// those columns are neither read nor written.
+    /// Besides mapping polygons, this also removes every NpgsqlTsVector property from the model,
+    /// shadow ones included, so those columns are neither read nor written.
     /// </summary>
     public static void AddNpgsqlPolygonConverter(this ModelBuilder modelBuilder)
     {
@@ -97,12 +97,15 @@ internal static class NpgsqlPolygonConverterExtensions
             var clrType = entityType.ClrType;
             
             var properties = entityType.ClrType.GetProperties()
-                .Where(p => p.PropertyType == typeof(NpgsqlTsVector));
+                .Where(p => p.PropertyType == typeof(NpgsqlTsVector))
+                .Select(p => p.Name)
+                .Union(entityType.GetProperties().Where(p => p.ClrType == typeof(NpgsqlTsVector)).Select(p => p.Name))
+                .ToArray();
             
             foreach (var property in properties)
             {
                 modelBuilder.Entity(entityType.ClrType)
-                    .Ignore(property.Name);
+                    .Ignore(property);
             }
 
             // Находим все свойства типа NpgsqlPolygon

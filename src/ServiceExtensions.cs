@@ -6,6 +6,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
+using Melnolio.Common.Application.DataBase;
 using Melnolio.Common.Infrastructure.DataBase.Interceptors;
 using Melnolio.Common.Infrastructure.DataBase.Repositories;
 using Melnolio.Common.Infrastructure.DataBase.Repositories.Interceptors;
@@ -92,6 +93,16 @@ public static class ServiceExtensions
 
         services.AddScoped<TDbRepository, TDbRepositoryImplementation>();
 
+        return services;
+    }
+
+    /// <summary>
+    /// Registers IBaseDbContext as scoped, resolved to the scope's TDbContext instance.
+    /// </summary>
+    public static IServiceCollection AddUnitOfWork<TDbContext>(this IServiceCollection services)
+        where TDbContext : BaseDbContext<TDbContext>
+    {
+        services.AddScoped<IBaseDbContext>(provider => provider.GetRequiredService<TDbContext>());
         return services;
     }
 }

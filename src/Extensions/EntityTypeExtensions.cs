@@ -3,10 +3,8 @@ using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Melnolio.Common.Domain.DataBase.Interfaces;
 using Melnolio.Common.Primitives.Entity;
 using Melnolio.Common.Primitives.Entity.Tenant;
-using Melnolio.Common.Reflection.Extensions;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Extensions;
 
@@ -83,42 +81,43 @@ public static class EntityTypeExtensions
 	}
 
 	/// <summary>
-	/// The open generic IBaseTenantedEntity&lt;&gt; check is always false, because IsAssignableFrom
-	/// never matches an open generic definition; only the two closed interfaces decide.
+	/// Any closed IBaseTenantedEntity&lt;&gt; counts, besides the two tenant interfaces.
 	/// </summary>
 	public static bool IsTenantedEntity(this IMutableEntityType entityType)
 		=> typeof(ITenantedEntity).IsAssignableFrom(entityType.ClrType) ||
 			typeof(INullableTenantedEntity).IsAssignableFrom(entityType.ClrType) ||
-			typeof(IBaseTenantedEntity<>).IsAssignableFrom(entityType.ClrType);
+			entityType.ClrType.ImplementsGeneric(typeof(IBaseTenantedEntity<>));
 
 	public static bool HasCode(this IMutableEntityType entityType)
-		=> typeof(ICodeEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(ICodableEntity).IsAssignableFrom(entityType.ClrType);
 
 	/// <summary>
-	/// As above, only IEntityWithStatus matches; the open IEntityWithStatus&lt;&gt; check never
-	/// does.
+	/// As above, any closed IEntityWithStatus&lt;&gt; counts too.
 	/// </summary>
 	public static bool HasStatus(this IMutableEntityType entityType)
-		=> typeof(IEntityWithStatus).IsAssignableFrom(entityType.ClrType) ||
-			typeof(IEntityWithStatus<>).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IConstantStatusEntity).IsAssignableFrom(entityType.ClrType) ||
+			entityType.ClrType.ImplementsGeneric(typeof(IEntityWithStatus<>));
+
+	private static bool ImplementsGeneric(this Type type, Type genericInterface)
+		=> type.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface);
 
 	public static bool HasExternalId(this IMutableEntityType entityType)
-		=> typeof(IExternalEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasExternalIdEntity).IsAssignableFrom(entityType.ClrType);
 
 	public static bool HasExternalIdAndSource(this IMutableEntityType entityType)
-		=> typeof(IExternalEntityWithSource).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasExternalIdAndSourceEntity).IsAssignableFrom(entityType.ClrType);
 
 	public static bool HasName(this IMutableEntityType entityType)
-		=> typeof(INamedEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasNameEntity).IsAssignableFrom(entityType.ClrType);
 
 	public static bool HasVersion(this IMutableEntityType entityType)
-		=> typeof(IVersionedEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasVersionEntity).IsAssignableFrom(entityType.ClrType);
 
 	public static bool HasOptimisticBlock(this IMutableEntityType entityType)
-		=> typeof(IOptimisticBlockedEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasOptimisticBlockEntity).IsAssignableFrom(entityType.ClrType);
 
 	public static bool HasNameVector(this IMutableEntityType entityType)
-		=> typeof(IFTSNamedEntity).IsAssignableFrom(entityType.ClrType);
+		=> typeof(IHasNameVectorEntity).IsAssignableFrom(entityType.ClrType);
 
 	/// <summary>
 	/// Works only after the type is registered in the model; for an unknown type it returns false.

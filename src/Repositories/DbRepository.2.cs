@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Melnolio.Common.Application.DataBase.Exceptions;
 using Melnolio.Common.Domain.DataBase.Enums;
 using Melnolio.Common.Domain.DataBase.Repositories;
 using Melnolio.Common.Infrastructure.DataBase.Extensions;
@@ -48,7 +47,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     }
 
     public async ValueTask<TEntity> FindBy(Func<DbSet<TEntity>, IQueryable<TEntity>> set, Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(async () => await DbSet.AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
+        var entityQuery = await ExecuteInTransactionScope(async () => await set(DbSetInternal).AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
         return entityQuery!;
     }
@@ -151,9 +150,9 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
 
                 // Count and page run inside the same transaction, so the total and the page come
-                // from one consistent view at the chosen isolation level. Both use the same
-                // filtered, ordered query, so the total ignores paging.
-                var totalCount = await dbQuery.CountAsync(cancellationToken);
+                // from one consistent view at the chosen isolation level. The total is counted on
+                // the bare filter, since PostgreSQL refuses a lock clause with count(*).
+                var totalCount = await buildQuery(DbSet).CountAsync(cancellationToken);
                 var entityItems = await dbQuery.ApplyPaging(paging).ToArrayAsync(cancellationToken);
 
                 return new PagingResult<TEntity>(
@@ -206,10 +205,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         var queryResult = await ExecuteInTransactionScope(async () => {
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
 
-                // The count is taken before projection so that it counts entities, not projected
-                // values. The page is cut before Select, which keeps the ordering on entity
-                // columns.
-                var totalCount = await dbQuery.CountAsync(cancellationToken);
+                // The count is taken on the unlocked filter before projection so that it counts
+                // entities, not projected values. The page is cut before Select, which keeps the
+                // ordering on entity columns.
+                var totalCount = await buildQuery(DbSet).CountAsync(cancellationToken);
                 var entityItems = await dbQuery.ApplyPaging(paging).Select(selector).ToArrayAsync(cancellationToken);
 
                 return new PagingResult<TProjection>(

@@ -8,11 +8,11 @@ using Melnolio.Common.Primitives.Pagination;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
 
-public abstract class DbRepository<
+public abstract partial class DbRepository<
     TDbContext,
     TEntityId,
     TEntity
->(TDbContext dbContext) : IDbRepository<TEntityId, TEntity>
+> : IDbRepository<TEntityId, TEntity>
     where TDbContext : BaseDbContext<TDbContext>
     where TEntityId : IEquatable<TEntityId>,
     IComparable<TEntityId>,
@@ -56,19 +56,6 @@ public abstract class DbRepository<
         // Update path
         var updated = await UpdateExisting(entity, updater, predicate, cancellationToken);
         return updated;
-    }
-
-    /// <summary>
-    /// The constructor parameter is captured once into the backing field on first access.
-    /// </summary>
-    [field: AllowNull][MaybeNull] private TDbContext DbContext => field ??= dbContext;
-
-    public async Task<TEntity?> FindForUpdate(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
-    {
-        return await DbSet
-            .AsTracking()
-            .ForUpdate()
-            .FirstOrDefaultAsync(predicate, cancellationToken);
     }
 
     public async Task<TEntity> UpdateExistingOrThrow(
@@ -182,12 +169,13 @@ public abstract class DbRepository<
     {
         var q = DbSet.AsNoTracking().AsQueryable();
 
-        if (query.LastSeenId is { } id)
+        // A cursor equal to default counts as none, as NextCursor uses default for "no next page".
+        if (query.LastSeenId is { } id && !id.Equals(default))
         {
-            // The cursor filter always keeps ids greater than the last seen one, even when the
-            // order is descending. Paging descending with a cursor therefore moves toward larger
-            // ids.
-            q = q.Where(e => e.Id.CompareTo(id) > 0);
+            // The cursor keeps the ids after the last seen one in the page order.
+            q = query.Order == OrderDirection.Asc
+                ? q.Where(e => e.Id.CompareTo(id) > 0)
+                : q.Where(e => e.Id.CompareTo(id) < 0);
         }
 
         // Any value other than Asc sorts descending.
@@ -226,46 +214,4 @@ public abstract class DbRepository<
             );
     }
 
-    public DbSet<TEntity> DbSet => DbContext.Set<TEntity>();
-
-    private async Task<TEntity?> AddAndFindConcurrentEntity(
-        TEntity entity,
-        Expression<Func<TEntity, bool>> predicate,
-        CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            await AddAsync(entity, cancellationToken: cancellationToken);
-            return null;
-        }
-        // 23505=unique_violation, 23P01=exclusion_violation
-        catch (DbUpdateException ex) when (
-            ex is { InnerException: Npgsql.PostgresException { SqlState: "23505" or "23P01" } pg })
-        {
-            // get the existing one
-            var existing = await FindForUpdate(predicate, cancellationToken);
-            return existing;
-        }
-    }
-
-
-    public async Task<(TEntity entity, UpsertStatus status)> UpdateExisting(
-        TEntity entity,
-        Action<TEntity> updater,
-        Func<TEntity, bool>? predicate,
-        CancellationToken cancellationToken = default)
-    {
-        // Returns Unchanged without calling the updater or saving when the predicate rejects the
-        // entity. The row lock taken earlier is still held.
-        if (predicate is not null && !predicate(entity))
-        {
-            return (entity, UpsertStatus.Unchanged);
-        }
-
-        updater(entity);
-
-        await DbContext.SaveChangesAsync(cancellationToken);
-
-        return (entity, UpsertStatus.Updated);
-    }
 }

@@ -8,7 +8,7 @@ using Melnolio.Common.Primitives.Entity;
 namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
 
 /// <inheritdoc cref="IDbRepository{TEntityId, TEntity}" />
-public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbContext ctx)
+public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     : IDbRepository<TEntityId, TEntity>
     where TDbContext : BaseDbContext<TDbContext>
     where TEntityId : IEquatable<TEntityId>, IComparable<TEntityId>, ISpanFormattable, IUtf8SpanFormattable

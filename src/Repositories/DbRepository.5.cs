@@ -10,13 +10,11 @@ using System.Linq.Expressions;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
 
-public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbContext dbContext) : IDbRepository<TEntityId, TEntity>
+public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDbRepository<TEntityId, TEntity>
     where TDbContext : BaseDbContext<TDbContext>
     where TEntityId : IEquatable<TEntityId>, IComparable<TEntityId>, ISpanFormattable, IUtf8SpanFormattable
     where TEntity : class, IAbstractEntity<TEntityId>
 {
-    protected readonly DbSet<TEntity> DbSet = dbContext.Set<TEntity>();
-
     public async Task<TEntity?> GetByIdAsync(
         TEntityId id,
         SelectLockMode lockMode = SelectLockMode.Default,
@@ -97,10 +95,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
         // position and paging neither repeats nor skips them.
         var entities = await orderBy(query)
             .ThenBy(x => x.Id)
-            .WithPaging(paging)
+            .ApplyPaging(paging)
             .ToArrayAsync(cancellationToken);
 
-        return new PagingResult<TEntity>(entities, totalCount, paging);
+        return new PagingResult<TEntity>(totalCount, entities, paging);
     }
 
     public async Task<PagingResult<TProjection>> RetrieveAsync<TProjection>(
@@ -116,11 +114,11 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
         var totalCount = await buildQuery(DbSet).CountAsync(cancellationToken);
         var entities = await orderBy(query)
             .ThenBy(x => x.Id)
-            .WithPaging(paging)
+            .ApplyPaging(paging)
             .Select(selector)
             .ToArrayAsync(cancellationToken);
 
-        return new PagingResult<TProjection>(entities, totalCount, paging);
+        return new PagingResult<TProjection>(totalCount, entities, paging);
     }
 
     public async Task<TEntity> CreateAsync(
@@ -130,7 +128,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
     {
         // The entity is added before the key is read because value generation on add can fill in
         // Id; the existence check then uses that value.
-        var entityEntry = await DbSet.AddAsync(entity, cancellationToken);
+        var entityEntry = await DbSetInternal.AddAsync(entity, cancellationToken);
 
         var id = entityEntry.Members.Single(_ => _.Metadata.Name == "Id").CurrentValue.As<TEntityId>();
         // With a predicate, the check uses only the predicate and not the Id, so a caller passing
@@ -152,19 +150,19 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
         
         // An open transaction is reused so the insert commits or rolls back with the caller's
         // work; otherwise a local one wraps the save and the tenant setting.
-        if (dbContext.Database.CurrentTransaction is { } currentTransaction)
+        if (DbContext.Database.CurrentTransaction is { } currentTransaction)
         {
-            count = await dbContext.SaveChangesAsync(cancellationToken);
-            await dbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
+            count = await DbContext.SaveChangesAsync(cancellationToken);
+            await DbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
         }
         else
         {
-            await using var transaction = await dbContext
+            await using var transaction = await DbContext
                 .Database
                 .BeginTransactionAsync(cancellationToken);
         
-            count = await dbContext.SaveChangesAsync(cancellationToken);
-            await dbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
+            count = await DbContext.SaveChangesAsync(cancellationToken);
+            await DbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
         
             await transaction.CommitAsync(cancellationToken);
         }
@@ -175,7 +173,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
 
         // The row is read back untracked so the caller gets values the database filled in, not the
         // instance that was passed in.
-        var createdEntity = await dbContext
+        var createdEntity = await DbContext
             .Set<TEntity>()
             .AsNoTracking()
             .FirstAsync(
@@ -203,26 +201,26 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
         
         // Marking the whole entity Modified writes every mapped column, so unset properties on the
         // passed instance overwrite stored values.
-        DbSet.Entry(entity).State = EntityState.Modified;
+        DbSetInternal.Entry(entity).State = EntityState.Modified;
 
         // Tenant ID for Business-tables queries are enforced by Domain EF DataBase filters so set is not required.
         // Tenant ID for Infrastructure-tables queries are not consistent so set is required.
         if (entity.GetTenantId<TEntityId>() is { } tenantId)
-            await dbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
+            await DbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
         
         int count;
 
-        if (dbContext.Database.CurrentTransaction is { } currentTransaction)
+        if (DbContext.Database.CurrentTransaction is { } currentTransaction)
         {
-            count = await dbContext.SaveChangesAsync(cancellationToken);
+            count = await DbContext.SaveChangesAsync(cancellationToken);
         }
         else
         {
-            await using var transaction = await dbContext
+            await using var transaction = await DbContext
                 .Database
                 .BeginTransactionAsync(cancellationToken);
         
-            count = await dbContext.SaveChangesAsync(cancellationToken);
+            count = await DbContext.SaveChangesAsync(cancellationToken);
         
             await transaction.CommitAsync(cancellationToken);
         }
@@ -232,7 +230,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(TDbCo
 
         // Reading the row back after the save returns the stored state, including columns the
         // database changes on update.
-        var updatedEntity = await dbContext
+        var updatedEntity = await DbContext
             .Set<TEntity>()
             .AsNoTracking()
             .FirstAsync(

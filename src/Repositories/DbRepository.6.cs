@@ -9,9 +9,7 @@ using Melnolio.Common.Primitives.Pagination;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
 
-public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>(
-	TDbContext dbContext
-) : IDbRepository<TEntityId, TEntity>
+public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDbRepository<TEntityId, TEntity>
 	where TDbContext : BaseDbContext<TDbContext>
 	where TEntityId : ISpanFormattable, IUtf8SpanFormattable, IComparable<TEntityId>, IEquatable<TEntityId>
 	where TEntity : class, IAbstractEntity<TEntityId>

@@ -4,23 +4,8 @@ using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage;
-using Melnolio.Common.Application.DataBase.Exceptions;
-using Melnolio.Common.Application.DataBase.Exceptions.Abstractions;
-using Melnolio.Common.Application.RequestContext.Constant;
-using Melnolio.Common.Domain.DataBase.Constants;
-using Melnolio.Common.Domain.DataBase.Consts;
 using Melnolio.Common.Domain.DataBase.Enums;
-using Melnolio.Common.Domain.DataBase.Repositories;
-using Melnolio.Common.Domain.DataBase.Repositories.Commands.Constants;
-using Melnolio.Common.Domain.DataBase.Repositories.Filtering;
-using Melnolio.Common.Domain.DataBase.Repositories.Filtering.Extensions;
-using Melnolio.Common.Domain.DataBase.Repositories.Resources;
-using Melnolio.Common.Domain.DataBase.Repositories.Specifications;
-using Melnolio.Common.Domain.DataBase.Repositories.Specifications.Extensions;
-using Melnolio.Common.Interfaces;
 using Melnolio.Common.Primitives.Entity;
-using Melnolio.Common.Primitives.Pagination;
-using Melnolio.Common.Primitives.Pagination.Abstractions;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Repositories;
 

@@ -87,7 +87,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         return orderedQuery.ThenBy(entity => entity.Id);
     }
 
-    private Task<TEntity?> FindForUpdate(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
+    public Task<TEntity?> FindForUpdate(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken)
     {
         // The row is tracked and locked, so changes made by the caller are saved by
         // SaveChangesAsync, and other writers wait until the transaction ends. Here a lookup that
@@ -121,6 +121,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         }
         catch (DbUpdateException ex) when (IsUniqueConstraintViolation(ex))
         {
+            // The entity that failed to insert is detached, so a later save does not insert it
+            // again.
+            DbContext.Entry(entity).State = EntityState.Detached;
+
             // The lookup goes through DbSetInternal, so the interceptors are skipped. A row that
             // the interceptors would hide can still be found and returned here. The row is locked
             // FOR UPDATE so the caller's follow-up update cannot race with another writer.
@@ -163,7 +167,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
                && dbException.GetType().GetProperty("SqliteExtendedErrorCode")?.GetValue(dbException) is 1555 or 2067;
     }
 
-    private async Task<(TEntity Entity, UpsertStatus Status)> UpdateExisting(
+    public async Task<(TEntity Entity, UpsertStatus Status)> UpdateExisting(
         TEntity entity,
         Action<TEntity> updater,
         Func<TEntity, bool>? predicate,
@@ -360,10 +364,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
                         { } duplicateEntity)
                     {
                         // The competitor's row is updated under the lock taken during recovery, so
-                        // a create that lost the race still applies this caller's updater. The
-                        // entity built by the factory has failed to insert and stays in the change
-                        // tracker. A later SaveChanges in the same transaction can try to insert
-                        // it again.
+                        // a create that lost the race still applies this caller's updater.
                         return await UpdateExisting(duplicateEntity, updater, predicate, cancellationToken)
                             .ConfigureAwait(false);
                     }

@@ -1,0 +1,3 @@
+namespace Melnolio.Common.Primitives.Traces;
+
+public class RequestTraceModel;
