@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -19,14 +20,17 @@ public sealed class TestDb : IAsyncDisposable
     private TestDb(string name, string connectionString, ServiceProvider services)
         => (_name, ConnectionString, Services) = (name, connectionString, services);
 
-    public static async Task<TestDb> Create(Action<IServiceCollection>? configure = null, bool createSchema = true)
+    public static async Task<TestDb> Create(
+        Action<IServiceCollection>? configure = null,
+        bool createSchema = true,
+        Action<IServiceProvider, DbContextOptionsBuilder>? configureContext = null)
     {
         var name = "test_" + Guid.NewGuid().ToString("N");
         await Execute(Server, $"CREATE DATABASE \"{name}\"");
         var connectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
 
         var services = new ServiceCollection().AddLogging();
-        services.AddApplicationDbContext<ShopDbContext>(Configuration(("DbContext", connectionString)));
+        services.AddApplicationDbContext<ShopDbContext>(Configuration(("DbContext", connectionString)), configureContext);
         services.AddDbRepository<IOrderRepository, OrderRepository, ShopDbContext, Order>();
         services.AddDbRepository<ICustomerRepository, CustomerRepository, ShopDbContext, Customer>();
         configure?.Invoke(services);
