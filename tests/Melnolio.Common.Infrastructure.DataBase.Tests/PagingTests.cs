@@ -2,7 +2,7 @@ using Melnolio.Common.Domain.DataBase.Enums;
 using Melnolio.Common.Infrastructure.DataBase.Extensions;
 using Melnolio.Common.Primitives.Pagination;
 using Melnolio.Common.Primitives.Ranges;
-using Microsoft.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore;
 using static Melnolio.Common.Infrastructure.DataBase.Tests.WriteTests;
 
 namespace Melnolio.Common.Infrastructure.DataBase.Tests;
@@ -81,7 +81,9 @@ public class PagingTests
         Assert.Equal([2m, 3m, 4m], context.Orders.WhereInRange(o => o.Amount, new Range<decimal> { Begin = 2, End = 4 }).Select(o => o.Amount).Order());
         Assert.Equal([3m], context.Orders.WhereInRange(o => o.Amount, new Range<decimal> { Begin = 2, End = 4 },
             RangeExtensions.GreaterComparison.GreaterThan, RangeExtensions.LessComparison.LessThan).Select(o => o.Amount));
-        Assert.Equal([1m, 2m], context.Orders.WhereInRange(o => o.DueAt, new NullableRange<DateTime> { End = day.AddDays(2) }).Select(o => o.Amount).Order());
+        var upTo = context.Orders.WhereInRange(o => o.DueAt, new NullableRange<DateTime> { End = day.AddDays(2) });
+        Assert.Equal([1m, 2m], upTo.Select(o => o.Amount).Order());
+        Assert.DoesNotContain("2026", upTo.ToQueryString().Split("WHERE")[1]);
         Assert.Equal(5, context.Orders.WhereInRange(o => o.Amount, (Range<decimal>?)null).Count());
     }
 
