@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -30,7 +31,12 @@ public sealed class TestDb : IAsyncDisposable
         var connectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
 
         var services = new ServiceCollection().AddLogging();
-        services.AddApplicationDbContext<ShopDbContext>(Configuration(("DbContext", connectionString)), configureContext);
+        // Each test's own data source gives EF one more internal service provider.
+        services.AddApplicationDbContext<ShopDbContext>(Configuration(("DbContext", connectionString)), (sp, builder) =>
+        {
+            builder.ConfigureWarnings(w => w.Ignore(CoreEventId.ManyServiceProvidersCreatedWarning));
+            configureContext?.Invoke(sp, builder);
+        });
         services.AddDbRepository<IOrderRepository, OrderRepository, ShopDbContext, Order>();
         services.AddDbRepository<ICustomerRepository, CustomerRepository, ShopDbContext, Customer>();
         configure?.Invoke(services);
