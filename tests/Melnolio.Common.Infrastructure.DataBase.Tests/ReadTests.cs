@@ -53,7 +53,7 @@ public class ReadTests
         Assert.Equal([1m, 2m], (await orders.GetByIdsAsync(ids, o => o.Amount)).Order());
 
         Assert.True(await orders.Has(a.Id));
-        Assert.Equal([a.Id, b.Id], (await orders.Has(ids)).Order());
+        Assert.Equal([a.Id, b.Id], (await orders.Has(ids)).OrderBy(id => id == b.Id));
         Assert.False(await orders.IsExistId(missing, default));
         Assert.Equal(2, (await orders.GetExistIds(ids, default)).Count);
         Assert.True(await orders.ExistsByIdAsync(b.Id, default));
