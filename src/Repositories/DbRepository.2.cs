@@ -47,7 +47,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     }
 
     public async ValueTask<TEntity> FindBy(Func<DbSet<TEntity>, IQueryable<TEntity>> set, Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(async () => await set(DbSetInternal).AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
+        var entityQuery = await ExecuteInTransactionScope(async () => await Intercept(set(DbSetInternal)).AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
         return entityQuery!;
     }

@@ -32,21 +32,19 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
 
     private DbSet<TEntity> DbSetInternal { get; }
 
-    protected IQueryable<TEntity> DbSet
-    {
-        get
-        {
-            // Each interceptor wraps the result of the one before it, in collection order. Every
-            // read through DbSet is filtered this way. Code that must see every row uses
-            // DbSetInternal instead.
-            IQueryable<TEntity> queryable = DbSetInternal;
-            foreach (IDbRepositoryInterceptor<TEntity> interceptor in Interceptors)
-            {
-                queryable = interceptor.InterceptQuery(queryable);
-            }
+    protected IQueryable<TEntity> DbSet => Intercept(DbSetInternal);
 
-            return queryable;
+    private IQueryable<TEntity> Intercept(IQueryable<TEntity> queryable)
+    {
+        // Each interceptor wraps the result of the one before it, in collection order. Every
+        // read through DbSet is filtered this way. Code that must see every row uses
+        // DbSetInternal instead.
+        foreach (IDbRepositoryInterceptor<TEntity> interceptor in Interceptors)
+        {
+            queryable = interceptor.InterceptQuery(queryable);
         }
+
+        return queryable;
     }
 
     private IReadOnlyCollection<IDbRepositoryInterceptor<TEntity>> Interceptors { get; }

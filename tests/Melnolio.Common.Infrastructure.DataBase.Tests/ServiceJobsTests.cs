@@ -63,13 +63,14 @@ public class ServiceJobsTests
         {
             await using var scope = db.Scope();
             db.Get<CurrentTenant>(scope).TenantId = tenant;
-            var orders = await ((OrderRepository)db.Get<IOrderRepository>(scope)).Search(q => q, q => q.OrderBy(o => o.Code), default);
+            var repository = (OrderRepository)db.Get<IOrderRepository>(scope);
+            var orders = await repository.Search(q => q, q => q.OrderBy(o => o.Code), default);
             var customers = await ((CustomerRepository)db.Get<ICustomerRepository>(scope)).Count(q => q, default);
-            return [.. orders.Select(o => o.Code), customers.ToString()];
+            return [.. orders.Select(o => o.Code), (await repository.FindBy(set => set, _ => true, default)).Code, customers.ToString()];
         }
 
-        Assert.Equal(["mine", "1"], await Read(Tenant));
-        Assert.Equal(["theirs", "1"], await Read(other));
+        Assert.Equal(["mine", "mine", "1"], await Read(Tenant));
+        Assert.Equal(["theirs", "theirs", "1"], await Read(other));
     }
 
     private static Order Tenanted(Order order, Guid tenant)
