@@ -75,7 +75,7 @@ public class PagingTests
         var (scope, orders) = db.Orders();
         await using var _ = scope;
         var day = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        await orders.AddRange(Enumerable.Range(1, 5).Select(i => NewOrder("o" + i, i) is var o ? Due(o, day.AddDays(i)) : null!).ToArray());
+        await orders.AddRange(Enumerable.Range(1, 5).Select(i => new Order { TenantId = Tenant, Code = "o" + i, Amount = i, DueAt = day.AddDays(i) }).ToArray());
         var context = db.Get<ShopDbContext>(scope);
 
         Assert.Equal([2m, 3m, 4m], context.Orders.WhereInRange(o => o.Amount, new Range<decimal> { Begin = 2, End = 4 }).Select(o => o.Amount).Order());
@@ -85,11 +85,5 @@ public class PagingTests
         Assert.Equal([1m, 2m], upTo.Select(o => o.Amount).Order());
         Assert.DoesNotContain("2026", upTo.ToQueryString().Split("WHERE")[1]);
         Assert.Equal(5, context.Orders.WhereInRange(o => o.Amount, (Range<decimal>?)null).Count());
-    }
-
-    private static Order Due(Order order, DateTime dueAt)
-    {
-        order.DueAt = dueAt;
-        return order;
     }
 }

@@ -55,7 +55,7 @@ public class ServiceJobsTests
         await using (var seed = db.Scope())
         {
             var context = db.Get<ShopDbContext>(seed);
-            context.AddRange(NewOrder("mine"), NewOrder("theirs") is var o ? Tenanted(o, other) : null!, new Customer { Name = "shared" });
+            context.AddRange(NewOrder("mine"), new Order { TenantId = other, Code = "theirs" }, new Customer { Name = "shared" });
             await context.SaveChangesAsync();
         }
 
@@ -71,12 +71,6 @@ public class ServiceJobsTests
 
         Assert.Equal(["mine", "mine", "1"], await Read(Tenant));
         Assert.Equal(["theirs", "theirs", "1"], await Read(other));
-    }
-
-    private static Order Tenanted(Order order, Guid tenant)
-    {
-        order.TenantId = tenant;
-        return order;
     }
 
     [Fact]
