@@ -47,7 +47,7 @@ public class ConverterTests
     public void Decimal_collections_are_rounded_to_four_places_and_nulls_kept_only_where_the_shape_allows()
     {
         using var connection = new SqliteConnection("Data Source=:memory:");
-        using var context = SqliteModeTests.Create(connection);
+        using var context = TestDb.Sqlite(connection);
         var customer = context.Model.FindEntityType(typeof(Customer))!;
         var scores = customer.FindProperty(nameof(Customer.Scores))!.GetValueConverter()!;
         var weights = customer.FindProperty(nameof(Customer.Weights))!.GetValueConverter()!;

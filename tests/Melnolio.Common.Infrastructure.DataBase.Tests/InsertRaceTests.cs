@@ -47,7 +47,7 @@ public class InsertRaceTests
         var source = $"Data Source=race{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         await using var keepAlive = new SqliteConnection(source);
         await keepAlive.OpenAsync();
-        ShopDbContext Open() => new(new DbContextOptionsBuilder<ShopDbContext>().UseSqlite(source).Options);
+        ShopDbContext Open() => TestDb.Sqlite(new SqliteConnection(source));
         await using var context = Open();
         await context.Database.EnsureCreatedAsync();
         var orders = new OrderRepository(new DbRepositoryConstructor<ShopDbContext, Order> { DbContext = context, Interceptors = [] });

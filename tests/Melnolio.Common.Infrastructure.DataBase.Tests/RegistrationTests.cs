@@ -13,7 +13,8 @@ namespace Melnolio.Common.Infrastructure.DataBase.Tests
         {
             var services = new ServiceCollection().AddLogging();
             services.AddApplicationDbContext<ShopDbContext>(TestDb.Configuration(
-                ("DbContext", "Host=localhost;Database=fallback"), ("ShopDbContext", "Host=localhost;Database=shop")));
+                ("DbContext", "Host=localhost;Database=fallback"), ("ShopDbContext", "Host=localhost;Database=shop")),
+                (_, builder) => TestDb.IgnoreManyProviders(builder));
             await using var provider = services.BuildServiceProvider();
             await using var scope = provider.CreateAsyncScope();
 

@@ -6,15 +6,12 @@ namespace Melnolio.Common.Infrastructure.DataBase.Tests;
 
 public class SqliteModeTests
 {
-    public static ShopDbContext Create(SqliteConnection connection)
-        => new(new DbContextOptionsBuilder<ShopDbContext>().UseSqlite(connection).Options);
-
     [Fact]
     public async Task Same_context_runs_on_SQLite_and_a_row_round_trips()
     {
         await using var connection = new SqliteConnection("Data Source=:memory:");
         await connection.OpenAsync();
-        await using (var context = Create(connection))
+        await using (var context = TestDb.Sqlite(connection))
         {
             var model = context.Model;
             var customer = model.FindEntityType(typeof(Customer))!;
@@ -45,7 +42,7 @@ public class SqliteModeTests
             await context.SaveChangesAsync();
         }
 
-        await using (var context = Create(connection))
+        await using (var context = TestDb.Sqlite(connection))
         {
             var customer = await context.Customers.SingleAsync();
             Assert.Equal([new NpgsqlPoint(1, 2), new NpgsqlPoint(3, 4), new NpgsqlPoint(5, 6)], customer.Area);

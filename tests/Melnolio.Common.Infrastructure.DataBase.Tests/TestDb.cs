@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
@@ -31,10 +32,9 @@ public sealed class TestDb : IAsyncDisposable
         var connectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
 
         var services = new ServiceCollection().AddLogging();
-        // Each test's own data source gives EF one more internal service provider.
         services.AddApplicationDbContext<ShopDbContext>(Configuration(("DbContext", connectionString)), (sp, builder) =>
         {
-            builder.ConfigureWarnings(w => w.Ignore(CoreEventId.ManyServiceProvidersCreatedWarning));
+            IgnoreManyProviders(builder);
             configureContext?.Invoke(sp, builder);
         });
         services.AddDbRepository<IOrderRepository, OrderRepository, ShopDbContext, Order>();
@@ -50,6 +50,15 @@ public sealed class TestDb : IAsyncDisposable
 
         return db;
     }
+
+    /// <summary>
+    /// Each test's own data source or SQLite database gives EF one more internal service provider.
+    /// </summary>
+    public static DbContextOptionsBuilder IgnoreManyProviders(DbContextOptionsBuilder builder)
+        => builder.ConfigureWarnings(w => w.Ignore(CoreEventId.ManyServiceProvidersCreatedWarning));
+
+    public static ShopDbContext Sqlite(SqliteConnection connection)
+        => new((DbContextOptions<ShopDbContext>)IgnoreManyProviders(new DbContextOptionsBuilder<ShopDbContext>().UseSqlite(connection)).Options);
 
     public static IConfiguration Configuration(params (string Name, string Value)[] connectionStrings)
         => new ConfigurationBuilder()
