@@ -25,7 +25,8 @@ public static class ExecuteNotifyExtension
 			? $"NOTIFY {escapedChannel}"
 			: $"NOTIFY {escapedChannel}, {EscapeLiteral(payload)}";
 
-		await dbContext.Database.ExecuteSqlRawAsync(sql, cancellationToken);
+		// ExecuteSqlRawAsync reads the text as a format string, so braces are doubled.
+		await dbContext.Database.ExecuteSqlRawAsync(sql.Replace("{", "{{").Replace("}", "}}"), cancellationToken);
 	}
 
 	private static string EscapeIdentifier(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";

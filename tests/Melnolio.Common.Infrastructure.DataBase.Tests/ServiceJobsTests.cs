@@ -209,9 +209,9 @@ public class ServiceJobsTests
         await using var scope = db.Scope();
         var context = db.Get<ShopDbContext>(scope);
 
-        await context.ExecuteNotify("Order's", "it's \"paid\"");
+        await context.ExecuteNotify("Order's", "{\"who\":\"O'Brien\"}");
         Assert.True(await listener.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Equal([("Order's", "it's \"paid\"")], received);
+        Assert.Equal([("Order's", "{\"who\":\"O'Brien\"}")], received);
         await Assert.ThrowsAsync<ArgumentException>(() => context.ExecuteNotify(" ", "x"));
     }
 }
