@@ -14,6 +14,9 @@ fi
 
 read -r version cluster port status _ < <(pg_lsclusters -h | head -n 1)
 if [ "$status" != online ]; then
+  # A server that is gone (or only a zombie) leaves its socket lock behind; pg_ctlcluster clears only its pid file.
+  lock="/var/run/postgresql/.s.PGSQL.$port.lock"
+  if [ -f "$lock" ] && ! grep -qa postgres "/proc/$("${sudo[@]}" head -n 1 "$lock")/cmdline" 2>/dev/null; then "${sudo[@]}" rm -f "$lock"; fi
   "${sudo[@]}" pg_ctlcluster "$version" "$cluster" start
 fi
 
