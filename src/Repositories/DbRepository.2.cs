@@ -368,8 +368,8 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // The transaction stays open for as long as the caller keeps enumerating, so any row locks
         // taken by lockMode are held until the stream finishes or is disposed. If the consumer
         // stops early, the await using disposes the transaction without ever reaching the commit
-        // below.
-        await using var transaction = await CreateTransactionScope(isolationLevel, cancellationToken);
+        // below. An ambient transaction is joined instead and left to the caller.
+        await using var transaction = DbContext.Database.CurrentTransaction is null ? await CreateTransactionScope(isolationLevel, cancellationToken) : null;
         
         var orderedQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
             
@@ -382,7 +382,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         
         // This line is reached only after the whole sequence has been read. A partially enumerated
         // stream ends without a commit.
-        await transaction.CommitAsync(cancellationToken);
+        if (transaction is not null)
+        {
+            await transaction.CommitAsync(cancellationToken);
+        }
     }
 
     private async IAsyncEnumerable<TProjection> SearchAsStreamProjectionWithIsolationAndLock<TProjection>(
@@ -394,8 +397,8 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken
     ) {
         // As with the entity stream, the transaction and its locks live for the whole enumeration,
-        // and an early stop skips the commit.
-        await using var transaction = await CreateTransactionScope(isolationLevel, cancellationToken);
+        // and an early stop skips the commit. An ambient transaction is joined and left to the caller.
+        await using var transaction = DbContext.Database.CurrentTransaction is null ? await CreateTransactionScope(isolationLevel, cancellationToken) : null;
         
         var orderedQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode)
             .Select(selector);
@@ -408,7 +411,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         }
         
         // This runs only after full enumeration of the projected rows.
-        await transaction.CommitAsync(cancellationToken);
+        if (transaction is not null)
+        {
+            await transaction.CommitAsync(cancellationToken);
+        }
     }
     
     #endregion

@@ -21,7 +21,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
             Expression<Func<TEntity, TProjection>> selector,
             IsolationLevel isolationLevel,
             SelectLockMode lockMode,
-            CancellationToken cancellationToken
+            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken
         )
     {
         // An ambient transaction is joined rather than nested: the caller owns commit and

@@ -51,6 +51,8 @@ public class StreamTests
         {
             await orders.StreamAsync(Writing("outer"), byCode, SelectLockMode.None, default, IsolationLevel.ReadCommitted).ToArrayAsync();
             await orders.SearchStreamAsync(Writing("outer projected"), byCode, o => o.Id, IsolationLevel.ReadCommitted, SelectLockMode.None, default).ToArrayAsync();
+            await orders.SearchAsStream(Writing("outer search"), byCode, IsolationLevel.ReadCommitted, SelectLockMode.Update).ToArrayAsync();
+            await orders.SearchAsStream(Writing("outer search projected"), byCode, o => o.Id, IsolationLevel.ReadCommitted, SelectLockMode.Update).ToArrayAsync();
             Assert.NotNull(context.Database.CurrentTransaction);
             await outer.RollbackAsync();
         }
