@@ -130,7 +130,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
         // Id; the existence check then uses that value.
         var entityEntry = await DbSetInternal.AddAsync(entity, cancellationToken);
 
-        var id = entityEntry.Members.Single(_ => _.Metadata.Name == "Id").CurrentValue.As<TEntityId>();
+        var id = entityEntry.Members.Single(member => member.Metadata.Name == nameof(IAbstractEntity<>.Id)).CurrentValue.As<TEntityId>();
         // With a predicate, the check uses only the predicate and not the Id, so a caller passing
         // one must include the key in it if key clashes matter.
         var exists = selectorPredicate is not null
@@ -150,7 +150,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
         
         // An open transaction is reused so the insert commits or rolls back with the caller's
         // work; otherwise a local one wraps the save and the tenant setting.
-        if (DbContext.Database.CurrentTransaction is { } currentTransaction)
+        if (DbContext.Database.CurrentTransaction is not null)
         {
             count = await DbContext.SaveChangesAsync(cancellationToken);
             await DbContext.SetTenantIdSessionContext(tenantId, cancellationToken);
@@ -173,14 +173,12 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
 
         // The row is read back untracked so the caller gets values the database filled in, not the
         // instance that was passed in.
-        var createdEntity = await DbContext
+        return await DbContext
             .Set<TEntity>()
             .AsNoTracking()
             .FirstAsync(
-                _ => EF.Property<TEntityId>(_, nameof(IAbstractEntity<TEntityId>.Id)).Equals(id),
+                row => EF.Property<TEntityId>(row, nameof(IAbstractEntity<TEntityId>.Id)).Equals(id),
                 cancellationToken);
-
-        return createdEntity;
     }
 
     public async Task<TEntity?> UpdateAsync(
@@ -210,7 +208,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
         
         int count;
 
-        if (DbContext.Database.CurrentTransaction is { } currentTransaction)
+        if (DbContext.Database.CurrentTransaction is not null)
         {
             count = await DbContext.SaveChangesAsync(cancellationToken);
         }
@@ -230,13 +228,11 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity> : IDb
 
         // Reading the row back after the save returns the stored state, including columns the
         // database changes on update.
-        var updatedEntity = await DbContext
+        return await DbContext
             .Set<TEntity>()
             .AsNoTracking()
             .FirstAsync(
-                _ => EF.Property<TEntityId>(_, nameof(IAbstractEntity<TEntityId>.Id)).Equals(entity.Id),
+                row => EF.Property<TEntityId>(row, nameof(IAbstractEntity<TEntityId>.Id)).Equals(entity.Id),
                 cancellationToken);
-
-        return updatedEntity;
     }
 }

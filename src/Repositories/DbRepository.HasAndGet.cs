@@ -17,10 +17,8 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     /// <inheritdoc />
     public async Task<bool> Has(TEntityId key, CancellationToken cancellationToken = default)
     {
-        bool has = await DbSet.Where(q => q.Id.Equals(key))
+        return await DbSet.Where(q => q.Id.Equals(key))
             .AnyAsync(cancellationToken);
-        
-        return has;
     }
 
     /// <inheritdoc />
@@ -40,11 +38,9 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // AsNoTracking means the returned entity is detached. Changes to it are not saved unless
         // it is attached or updated explicitly. Any row lock taken through ForUpdate lasts only as
         // long as the surrounding transaction.
-        TEntity? entity = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
             .ForUpdate(lockMode)
             .FirstOrDefaultAsync(entity => entity.Id.Equals(key), cancellationToken);
-
-        return entity;
     }
 
     /// <inheritdoc />
@@ -52,12 +48,10 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     {
         // Only the fields used by the selector are read. A missing id gives default(TProjection),
         // so null for reference projections.
-        TProjection? projection = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
             .Where(entity => entity.Id.Equals(key))
             .Select(selector)
             .FirstOrDefaultAsync(cancellationToken);
-
-        return projection;
     }
 
     /// <inheritdoc />
@@ -98,11 +92,9 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // Locking comes before the filter, so when lockMode asks for a lock, only the rows whose
         // ids are in keys get locked. Ids that are missing are skipped without an error, so the
         // array can be shorter than keys, and its order is not tied to keys.
-        TEntity[] entities = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
             .ForUpdate(lockMode)
             .Where(entity => keys.Contains(entity.Id))
             .ToArrayAsync(cancellationToken);
-
-        return entities;
     }
 }

@@ -25,31 +25,31 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     {
         // With a lock mode set, the lock lasts only until this scope's transaction ends, unless an
         // outer transaction is already open.
-        var entityQuery = await ExecuteInTransactionScope(
+        var entity = await ExecuteInTransactionScope(
             () => DbSet.AsNoTracking().ForUpdate(lockMode).FirstOrDefaultAsync(x => x.Id.Equals(key), cancellationToken), isolationLevel, cancellationToken);
-        return entityQuery!;
+        return entity!;
     }
     
     /// <summary>
     /// Returns the first match or null, read at ReadCommitted without locking.
     /// </summary>
     public async ValueTask<TEntity> FindBy(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(async () => await DbSet.AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
+        var entity = await ExecuteInTransactionScope(async () => await DbSet.AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
-        return entityQuery!;
+        return entity!;
     }
 
     public async ValueTask<TEntity> FindBy(Expression<Func<TEntity, bool>> predicate, IsolationLevel isolationLevel, SelectLockMode lockMode, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(
+        var entity = await ExecuteInTransactionScope(
             async () => await DbSet.AsNoTracking()
                 .ForUpdate(lockMode).FirstOrDefaultAsync(predicate, cancellationToken), isolationLevel, cancellationToken);
-        return entityQuery!;
+        return entity!;
     }
 
     public async ValueTask<TEntity> FindBy(Func<DbSet<TEntity>, IQueryable<TEntity>> set, Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(async () => await Intercept(set(DbSetInternal)).AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
+        var entity = await ExecuteInTransactionScope(async () => await Intercept(set(DbSetInternal)).AsNoTracking().FirstOrDefaultAsync(predicate, cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
-        return entityQuery!;
+        return entity!;
     }
 
     /// <summary>
@@ -57,12 +57,12 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     /// type TProjection yields its default when nothing matches, not null.
     /// </summary>
     public async ValueTask<TProjection> FindBy<TProjection>(Expression<Func<TEntity, TProjection>> selector, Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var entityQuery = await ExecuteInTransactionScope(async () => 
+        var projection = await ExecuteInTransactionScope(async () => 
                 await DbSet.AsNoTracking().AsQueryable()
                     .Where(predicate)
                     .Select(selector).FirstOrDefaultAsync(cancellationToken)
             , IsolationLevel.ReadCommitted, cancellationToken);
-        return entityQuery!;
+        return projection!;
     }
 
     /// <summary>
@@ -79,27 +79,24 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     {
         // The key collection is sent as a parameter for an IN-style match. An empty collection
         // returns an empty array.
-        var entityQuery = await ExecuteInTransactionScope(async () => 
+        return await ExecuteInTransactionScope(async () => 
             await DbSet.AsNoTracking().ForUpdate(lockMode)
                 .Where(x => keys.Contains(x.Id)).ToArrayAsync(cancellationToken), isolationLevel, cancellationToken);
-        return entityQuery!;
     }
 
     public async Task<IReadOnlyCollection<TEntity>> GetListByIds(IReadOnlyCollection<TEntityId> keys, CancellationToken cancellationToken)
     {
-        var entityQuery = await ExecuteInTransactionScope(async () =>
+        return await ExecuteInTransactionScope(async () =>
             await DbSet.AsNoTracking().Where(x => keys.Contains(x.Id)).ToArrayAsync(cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
-        return entityQuery!;
     }
     
     public async Task<IReadOnlyCollection<TProjection>> GetListByIds<TProjection>(IReadOnlyCollection<TEntityId> keys, Expression<Func<TEntity, TProjection>> selector, CancellationToken cancellationToken)
     {
-        var entityQuery = await ExecuteInTransactionScope(async () => 
+        return await ExecuteInTransactionScope(async () => 
             await DbSet.AsNoTracking().Where(x => keys.Contains(x.Id))
                 .Select(selector).ToArrayAsync(cancellationToken), 
             IsolationLevel.ReadCommitted, cancellationToken);
-        return entityQuery!;
     }
 
     /// <summary>
@@ -123,8 +120,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>> orderBy,
         CancellationToken cancellationToken
     ) {
-        var queryResult = await Filter(paging, buildQuery, orderBy, SelectLockMode.None, cancellationToken);
-        return queryResult;
+        return await Filter(paging, buildQuery, orderBy, SelectLockMode.None, cancellationToken);
     }
     
     public async ValueTask<PagingResult<TEntity>> Filter(
@@ -134,8 +130,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken
     ) {
-        var queryResult = await Filter(paging, buildQuery, orderBy, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
-        return queryResult;
+        return await Filter(paging, buildQuery, orderBy, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
     }
     
     public async ValueTask<PagingResult<TEntity>> Filter(
@@ -146,7 +141,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken
     ) {
-        var queryResult = await ExecuteInTransactionScope(async () => {
+        return await ExecuteInTransactionScope(async () => {
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
 
                 // Count and page run inside the same transaction, so the total and the page come
@@ -164,8 +159,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             isolationLevel,
             cancellationToken
         );
-
-        return queryResult;
     }
 
     public async ValueTask<PagingResult<TProjection>> Filter<TProjection>(
@@ -175,9 +168,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken
     ) {
-        var queryResult = await Filter(paging, buildQuery, orderBy, selector, SelectLockMode.None, cancellationToken);
-
-        return queryResult;
+        return await Filter(paging, buildQuery, orderBy, selector, SelectLockMode.None, cancellationToken);
     }
     
     public async ValueTask<PagingResult<TProjection>> Filter<TProjection>(
@@ -188,9 +179,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken)
     {
-        var queryResult = await Filter(paging, buildQuery, orderBy, selector, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
-
-        return queryResult;
+        return await Filter(paging, buildQuery, orderBy, selector, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
     }
 
 
@@ -202,7 +191,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel isolationLevel,
             SelectLockMode lockMode,
             CancellationToken cancellationToken) {
-        var queryResult = await ExecuteInTransactionScope(async () => {
+        return await ExecuteInTransactionScope(async () => {
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
 
                 // The count is taken on the unlocked filter before projection so that it counts
@@ -220,8 +209,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             isolationLevel,
             cancellationToken
         );
-
-        return queryResult;
     }
 
     public async ValueTask<IReadOnlyCollection<TEntity>> Search(
@@ -229,9 +216,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>> orderBy,
         CancellationToken cancellationToken
     ) {
-        var items = await Search(buildQuery, orderBy, SelectLockMode.None, cancellationToken);
-
-        return items;
+        return await Search(buildQuery, orderBy, SelectLockMode.None, cancellationToken);
     }
     
     public async ValueTask<IReadOnlyCollection<TEntity>> Search(
@@ -240,9 +225,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken
     ) {
-        var items = await Search(buildQuery, orderBy, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
-
-        return items;
+        return await Search(buildQuery, orderBy, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
     }
 
     public async ValueTask<IReadOnlyCollection<TEntity>> Search(
@@ -254,16 +237,13 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     {
         // Returns the entire filtered result with no paging, so the size is bounded only by
         // buildQuery.
-        var queryResult = await ExecuteInTransactionScope(async () => {
+        return await ExecuteInTransactionScope(async () => {
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode);
-                var entities = await dbQuery.ToArrayAsync(cancellationToken);
-                return entities;
+                return await dbQuery.ToArrayAsync(cancellationToken);
             },
             isolationLevel,
             cancellationToken
         );
-
-        return queryResult;
     }
 
     public async ValueTask<IReadOnlyCollection<TProjection>> Search<TProjection>(
@@ -272,9 +252,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken
     ) {
-        var items = await Search(buildQuery, orderBy, selector, SelectLockMode.None, cancellationToken);
-
-        return items;
+        return await Search(buildQuery, orderBy, selector, SelectLockMode.None, cancellationToken);
     }
     
     public async ValueTask<IReadOnlyCollection<TProjection>> Search<TProjection>(
@@ -284,9 +262,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken
     ) {
-        var items = await Search(buildQuery, orderBy, selector, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
-
-        return items;
+        return await Search(buildQuery, orderBy, selector, IsolationLevel.ReadCommitted, lockMode, cancellationToken);
     }
 
     public async ValueTask<IReadOnlyCollection<TProjection>> Search<TProjection>(
@@ -297,18 +273,15 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         SelectLockMode lockMode,
         CancellationToken cancellationToken)
     {
-        var queryResult = await ExecuteInTransactionScope(async () => {
+        return await ExecuteInTransactionScope(async () => {
                 // The lock clause is added before Select so it applies to the entity rows being
                 // read.
                 var dbQuery = BuildSearchOrderedQuery(buildQuery, orderBy, lockMode).Select(selector);
-                var entities = await dbQuery.ToArrayAsync(cancellationToken);
-                return entities;
+                return await dbQuery.ToArrayAsync(cancellationToken);
             },
             isolationLevel,
             cancellationToken
         );
-
-        return queryResult;
     }
     
     public IAsyncEnumerable<TEntity> SearchAsStream(
@@ -423,17 +396,14 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<IQueryable<TEntity>, IQueryable<TEntity>> buildQuery,
         CancellationToken cancellationToken)
     {
-        var filteredTotalCount = await ExecuteInTransactionScope(async () => {
+        return await ExecuteInTransactionScope(async () => {
                 // AsNoTracking is applied after buildQuery, so callers receive the raw DbSet.
                 var dbQuery = buildQuery(DbSet).AsNoTracking();
-                var filteredTotalCount = await dbQuery.CountAsync(cancellationToken);
-                return filteredTotalCount;
+                return await dbQuery.CountAsync(cancellationToken);
             },
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return filteredTotalCount;
     }
     
     /// <summary>
@@ -445,8 +415,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted, cancellationToken);
 
     public async ValueTask<bool> Any(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
-        var isExists = await IsExist(predicate, IsolationLevel.ReadCommitted, SelectLockMode.None, cancellationToken);
-        return isExists;
+        return await IsExist(predicate, IsolationLevel.ReadCommitted, SelectLockMode.None, cancellationToken);
     }
 
     /// <summary>
@@ -474,17 +443,14 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     public async ValueTask<bool> Delete(TEntityId key, CancellationToken cancellationToken)
     {
         // Success means exactly one row was removed. A missing id gives 0 and so false.
-        var isSuccessfully = await Delete(x => x.Id.Equals(key), cancellationToken) == 1;
-
-        return isSuccessfully;
+        return await Delete(x => x.Id.Equals(key), cancellationToken) == 1;
     }
 
     public async ValueTask<int> Delete(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
         // ExecuteDeleteAsync issues one bulk DELETE straight to the database. Tracked entities in
         // the context are not updated, and no transaction scope from this class is opened around
         // it.
-        var deletedRowCount = await DbSet.Where(predicate).ExecuteDeleteAsync(cancellationToken);
-        return deletedRowCount;
+        return await DbSet.Where(predicate).ExecuteDeleteAsync(cancellationToken);
     }
     
     public async ValueTask<bool> Delete(IReadOnlyCollection<TEntityId> keys, CancellationToken cancellationToken)
@@ -493,9 +459,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // Success requires one deleted row per key. Duplicate ids in keys raise Count without
         // adding deleted rows, so they make this false even when every distinct row was removed.
         // An empty collection gives 0 == 0 and so true.
-        var isSuccessfully = deletedRows == keys.Count;
-
-        return isSuccessfully;
+        return deletedRows == keys.Count;
     }
 
     /// <summary>

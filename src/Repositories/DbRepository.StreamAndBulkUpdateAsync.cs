@@ -91,7 +91,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // For a value-type key this check is always false, so it guards only reference-type ids.
         if (key is null)
         {
-            throw new ArgumentException($"Параметр key обязателен для UpdateAsync.");
+            throw new ArgumentException("Параметр key обязателен для UpdateAsync.");
         }
 
         int affected = await Update(q => q.Id.Equals(key), setPropertyCalls, cancellationToken);

@@ -40,22 +40,20 @@ public abstract partial class DbRepository<
             // A null result means this insert won. A non-null result is a row another transaction
             // inserted with the same key first. It is then updated under its row lock instead of
             // failing the call.
-            var maybeInserted = await AddAndFindConcurrentEntity(entity, q => q.Id.Equals(entityId), cancellationToken);
-            if (maybeInserted is not null)
+            var duplicateEntity = await AddAndFindConcurrentEntity(entity, q => q.Id.Equals(entityId), cancellationToken);
+            if (duplicateEntity is not null)
             {
                 // unique violation lost the race → perform atomic update on winner
-                var res = await UpdateExisting(maybeInserted, updater, predicate, cancellationToken);
                 // The status is Updated or Unchanged, never Created, because the row already
                 // existed.
-                return res;
+                return await UpdateExisting(duplicateEntity, updater, predicate, cancellationToken);
             }
 
             return (entity, UpsertStatus.Created);
         }
 
         // Update path
-        var updated = await UpdateExisting(entity, updater, predicate, cancellationToken);
-        return updated;
+        return await UpdateExisting(entity, updater, predicate, cancellationToken);
     }
 
     public async Task<TEntity> UpdateExistingOrThrow(
@@ -108,12 +106,11 @@ public abstract partial class DbRepository<
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken = default)
     {
-        var result = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
             .AsQueryable()
             .Where(q => q.Id.Equals(key))
             .Select(selector)
             .FirstOrDefaultAsync(cancellationToken);
-        return result;
     }
 
     public async Task<TProjection> GetProjectedReadonlyOrThrow<TProjection>(
@@ -121,32 +118,29 @@ public abstract partial class DbRepository<
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken = default)
     {
-        var result = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
                          .AsQueryable()
                          .Where(q => q.Id.Equals(key))
                          .Select(selector)
                          .FirstOrDefaultAsync(cancellationToken)
                      ?? throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(typeof(TEntity).Name, key.ToString());
-        return result;
     }
 
     public Task<TEntity?> TryGetAsReadonly(TEntityId key, CancellationToken cancellationToken = default)
     {
-        var result = DbSet.AsNoTracking()
+        return DbSet.AsNoTracking()
             .AsQueryable()
             .Where(q => q.Id.Equals(key))
             .FirstOrDefaultAsync(cancellationToken);
-        return result;
     }
 
     public async Task<TEntity> GetAsReadonlyOrThrow(TEntityId key, CancellationToken cancellationToken = default)
     {
-        var result = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
                          .AsQueryable()
                          .Where(q => q.Id.Equals(key))
                          .FirstOrDefaultAsync(cancellationToken)
                      ?? throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(typeof(TEntity).Name, key.ToString());
-        return result;
     }
 
     public async Task<ICollection<TEntity>> GetManyAsReadonly(IEnumerable<TEntityId> keys, CancellationToken cancellationToken = default)
@@ -155,12 +149,10 @@ public abstract partial class DbRepository<
         // other sequence is deduplicated into a set. The query never returns the same row twice
         // either way.
         var keysSet = keys is IReadOnlyCollection<TEntityId> set ? set : keys.ToHashSet();
-        var result = await DbSet.AsNoTracking()
+        return await DbSet.AsNoTracking()
             .AsQueryable()
             .Where(q => keysSet.Contains(q.Id))
             .ToListAsync(cancellationToken);
-
-        return result;
     }
 
     public async Task<ICollection<TEntity>> GetAllByQueryAsReadonly(
@@ -187,8 +179,7 @@ public abstract partial class DbRepository<
 
         q = q.Take(query.Limit);
 
-        var result = await q.ToListAsync(cancellationToken);
-        return result;
+        return await q.ToListAsync(cancellationToken);
     }
 
     public async Task<MaterializedPaginationResult<TEntityId, TEntity>> GetAllByQueryAsMaterialized(

@@ -232,8 +232,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             }
         }
 
-        T result = await action.Invoke();
-        return result;
+        return await action.Invoke();
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Upsert(TEntityId,System.Action{TEntity},System.Func{TEntity,bool}?,System.Threading.CancellationToken)"/>
@@ -244,7 +243,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken
     )
     {
-        (TEntity Entity, UpsertStatus Status) result = await Upsert(
+        return await Upsert(
             entityId,
             () =>
             {
@@ -258,8 +257,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             predicate,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Upsert(System.Linq.Expressions.Expression{System.Func{TEntity,bool}},System.Action{TEntity},System.Func{TEntity,bool}?,System.Threading.CancellationToken)"/>
@@ -269,7 +266,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<TEntity, bool>? predicate = null,
         CancellationToken cancellationToken = default)
     {
-        (TEntity Entity, UpsertStatus Status) result = await Upsert(
+        return await Upsert(
             selectorPredicate,
             () =>
             {
@@ -281,8 +278,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             predicate,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.AddOrGet(TEntityId,System.Func{TEntity},System.Threading.CancellationToken)"/>
@@ -304,7 +299,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken
     )
     {
-        (TEntity Entity, bool Created) result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 TEntity? entity = await FindForUpdate(predicate, cancellationToken).ConfigureAwait(false);
@@ -329,8 +324,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Upsert(TEntityId,System.Func{TEntity},System.Action{TEntity},System.Func{TEntity,bool}?,System.Threading.CancellationToken)"/>
@@ -342,7 +335,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken = default
     )
     {
-        (TEntity Entity, UpsertStatus Status) result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 // A tree built from the same captured key serves both the locked lookup and the
@@ -375,8 +368,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Upsert(System.Linq.Expressions.Expression{System.Func{TEntity,bool}},System.Func{TEntity},System.Action{TEntity},System.Func{TEntity,bool}?,System.Threading.CancellationToken)"/>
@@ -387,7 +378,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<TEntity, bool>? predicate = null,
         CancellationToken cancellationToken = default)
     {
-        (TEntity Entity, UpsertStatus Status) result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 TEntity? entity = await FindForUpdate(selectorPredicate, cancellationToken);
@@ -411,8 +402,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Add"/>
@@ -421,7 +410,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken = default
     )
     {
-        EntityEntry<TEntity> result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 EntityEntry<TEntity> entry = await DbSetInternal
@@ -433,8 +422,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.AddRange"/>
@@ -461,7 +448,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Func<TEntity, Task<bool>> predicate,
         CancellationToken cancellationToken = default)
     {
-        (bool IsCondition, EntityEntry<TEntity>? Entry) result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 if (await predicate(entity))
@@ -477,8 +464,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Update(System.Linq.Expressions.Expression{System.Func{TEntity,bool}},System.Linq.Expressions.Expression{System.Func{Microsoft.EntityFrameworkCore.Query.SetPropertyCalls{TEntity},Microsoft.EntityFrameworkCore.Query.SetPropertyCalls{TEntity}}},System.Threading.CancellationToken)"/>
@@ -490,11 +475,9 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         // ExecuteUpdateAsync runs straight in SQL with no transaction wrapper and bypasses the
         // change tracker. Tracked entities already loaded keep their old values. Interceptor
         // filters still apply through DbSet.
-        int result = await DbSet
+        return await DbSet
             .Where(predicate)
             .ExecuteUpdateAsync(setPropertyCalls, cancellationToken);
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Update(TEntityId,System.Action{TEntity},System.Threading.CancellationToken)"/>
@@ -504,7 +487,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken = default
     )
     {
-        TEntity result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 TEntity entity = await FindForUpdate(entity => entity.Id.Equals(key), cancellationToken)
@@ -518,8 +501,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Update(TEntityId,System.Linq.Expressions.Expression{Microsoft.EntityFrameworkCore.Query.SetPropertyCalls{TEntity}},System.Threading.CancellationToken)"/>
@@ -577,7 +558,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken = default
     )
     {
-        TEntity[] result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 // All matching rows are loaded into memory before any update, so a large match set
@@ -597,8 +578,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.UpdateIf"/>
@@ -609,7 +588,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken = default
     )
     {
-        (bool IsCondition, bool IsUpdated) result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 // A missing row gives (false, false), so "not found" cannot be told apart from
@@ -636,8 +615,6 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.Update(TEntityId,System.Func{System.Linq.Expressions.Expression{System.Func{Microsoft.EntityFrameworkCore.Query.SetPropertyCalls{TEntity},Microsoft.EntityFrameworkCore.Query.SetPropertyCalls{TEntity}}}},System.Threading.CancellationToken)"/>
@@ -657,7 +634,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken)
     {
-        TProjection result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 TProjection? entity = await DbSet
@@ -673,48 +650,38 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.IsExistId"/>
     public async ValueTask<bool> IsExistId(TEntityId key, CancellationToken cancellationToken)
     {
-        bool result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () => await DbSet.AnyAsync(entity => entity.Id.Equals(key), cancellationToken),
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.GetExistIds"/>
     public async ValueTask<HashSet<TEntityId>> GetExistIds(IReadOnlyCollection<TEntityId> ids, CancellationToken cancellationToken)
     {
-        HashSet<TEntityId> result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
-                HashSet<TEntityId> entities = await DbSet
+                return await DbSet
                     .Where(entity => ids.Contains(entity.Id))
                     .Select(entity => entity.Id)
                     .ToHashSetAsync(cancellationToken);
-
-                return entities;
             },
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.FindById"/>
     public async ValueTask<TEntity?> FindById(TEntityId key, CancellationToken cancellationToken)
     {
-        TEntity? result = await FindById(key, IsolationLevel.ReadCommitted, SelectLockMode.None, cancellationToken);
-
-        return result;
+        return await FindById(key, IsolationLevel.ReadCommitted, SelectLockMode.None, cancellationToken);
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.FindById"/>
@@ -725,22 +692,18 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         CancellationToken cancellationToken
     )
     {
-        TEntity? result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 // The entity is untracked even when locked. The lock only lasts until the
                 // enclosing transaction ends, and edits to the returned object are never saved.
-                TEntity? entity = await BuildFilterBaseQuery(source => source.Where(entity => entity.Id.Equals(key)), lockMode)
+                return await BuildFilterBaseQuery(source => source.Where(entity => entity.Id.Equals(key)), lockMode)
                     .FirstOrDefaultAsync(cancellationToken)
                     .ConfigureAwait(false);
-
-                return entity;
             },
             isolationLevel,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.FindById"/>
@@ -749,7 +712,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         Expression<Func<TEntity, TProjection>> selector,
         CancellationToken cancellationToken)
     {
-        TProjection? result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
                 return await BuildFilterBaseQuery(source => source.Where(entity => entity.Id.Equals(key)), SelectLockMode.None)
@@ -760,28 +723,22 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <inheritdoc cref="IDbRepository{TEntityId,TEntity}.GetById"/>
     public async ValueTask<TEntity> GetById(TEntityId key, CancellationToken cancellationToken)
     {
-        TEntity result = await ExecuteInTransactionScope(
+        return await ExecuteInTransactionScope(
             async () =>
             {
-                TEntity entity = await BuildFilterBaseQuery(source => source.Where(entity => entity.Id.Equals(key)), SelectLockMode.None)
+                return await BuildFilterBaseQuery(source => source.Where(entity => entity.Id.Equals(key)), SelectLockMode.None)
                     .FirstOrDefaultAsync(cancellationToken)
                     .ConfigureAwait(false)
                     ?? throw new InvalidOperationException("Запись не найдена");
-
-                return entity;
             },
             IsolationLevel.ReadCommitted,
             cancellationToken
         );
-
-        return result;
     }
 
     /// <summary>
