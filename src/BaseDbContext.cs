@@ -533,8 +533,8 @@ $@"to_tsvector(
                     if (fk.Properties.Any(p => p.Name == "TenantId"))
                     {
                         // Keep only non-TenantId properties for FK constraint
-                        var nonTenantProps = fk.Properties.FirstOrDefault(p => p.Name != "TenantId" && (p.Name.EndsWith("Id", StringComparison.Ordinal) || p.Name == "Id"));
-                        if (nonTenantProps != null)
+                        var nonTenantProperty = fk.Properties.FirstOrDefault(p => p.Name != "TenantId" && (p.Name.EndsWith("Id", StringComparison.Ordinal) || p.Name == "Id"));
+                        if (nonTenantProperty != null)
                         {
                             var principalEntityType = fk.PrincipalEntityType;
 
@@ -556,7 +556,7 @@ $@"to_tsvector(
                                     entityBuilder
                                         .HasOne(dependentToPrincipal.ClrType, dependentToPrincipal.Name)
                                         .WithMany(principalToDependent.Name)
-                                        .HasForeignKey(nonTenantProps.Name)
+                                        .HasForeignKey(nonTenantProperty.Name)
                                         .OnDelete(fk.DeleteBehavior);
                                 }
                                 else if (dependentToPrincipal != null)
@@ -564,7 +564,7 @@ $@"to_tsvector(
                                     entityBuilder
                                         .HasOne(dependentToPrincipal.ClrType, dependentToPrincipal.Name)
                                         .WithMany()
-                                        .HasForeignKey(nonTenantProps.Name)
+                                        .HasForeignKey(nonTenantProperty.Name)
                                         .OnDelete(fk.DeleteBehavior);
                                 }
                             }

@@ -18,8 +18,7 @@ public sealed class NpgsqlPointConverter : ValueConverter<NpgsqlPoint, string>
     /// </summary>
     private static string ConvertToDatabase(NpgsqlPoint point)
     {
-        var buildingPoint = new Point(point.X, point.Y);
-        return JsonSerializer.Serialize(buildingPoint);
+        return JsonSerializer.Serialize(new Point(point.X, point.Y));
     }
 
     private static NpgsqlPoint ConvertFromDatabase(string json)
@@ -29,9 +28,9 @@ public sealed class NpgsqlPointConverter : ValueConverter<NpgsqlPoint, string>
         if (string.IsNullOrWhiteSpace(json))
             return new NpgsqlPoint(0, 0);
 
-        var buildingPoint = JsonSerializer.Deserialize<Point?>(json);
-        return buildingPoint.HasValue
-            ? new NpgsqlPoint(buildingPoint.Value.X, buildingPoint.Value.Y)
+        var storedPoint = JsonSerializer.Deserialize<Point?>(json);
+        return storedPoint.HasValue
+            ? new NpgsqlPoint(storedPoint.Value.X, storedPoint.Value.Y)
             : new NpgsqlPoint(0, 0);
     }
 }

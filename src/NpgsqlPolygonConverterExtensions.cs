@@ -96,16 +96,16 @@ internal static class NpgsqlPolygonConverterExtensions
         {
             var clrType = entityType.ClrType;
             
-            var properties = entityType.ClrType.GetProperties()
+            var vectorPropertyNames = entityType.ClrType.GetProperties()
                 .Where(p => p.PropertyType == typeof(NpgsqlTsVector))
                 .Select(p => p.Name)
                 .Union(entityType.GetProperties().Where(p => p.ClrType == typeof(NpgsqlTsVector)).Select(p => p.Name))
                 .ToArray();
             
-            foreach (var property in properties)
+            foreach (var propertyName in vectorPropertyNames)
             {
                 modelBuilder.Entity(entityType.ClrType)
-                    .Ignore(property);
+                    .Ignore(propertyName);
             }
 
             // Находим все свойства типа NpgsqlPolygon
@@ -165,7 +165,7 @@ internal static class NpgsqlPolygonConverterExtensions
     /// </summary>
     public static void AddDateTimeOffsetToDateTimeConverter(this ModelBuilder modelBuilder)
     {
-        var converterFrom = new DateTimeOffsetToDateTimeConverter();
+        var converter = new DateTimeOffsetToDateTimeConverter();
         var nullableConverter = new NullableDateTimeOffsetToDateTimeConverter();
 
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
@@ -174,7 +174,7 @@ internal static class NpgsqlPolygonConverterExtensions
             {
                 if (property.ClrType == typeof(DateTimeOffset))
                 {
-                    property.SetValueConverter(converterFrom);
+                    property.SetValueConverter(converter);
                 }
                 else if (property.ClrType == typeof(DateTimeOffset?))
                 {

@@ -37,9 +37,9 @@ public static class ServiceExtensions
 
         // One data source is built per call and shared by every context instance;
         // EnableDynamicJson lets Npgsql serialize arbitrary CLR types to JSON columns.
-        var builder = new NpgsqlDataSourceBuilder(connectionString);
-        builder.EnableDynamicJson();
-        var dataSource = builder.Build();
+        var dataSourceBuilder = new NpgsqlDataSourceBuilder(connectionString);
+        dataSourceBuilder.EnableDynamicJson();
+        var dataSource = dataSourceBuilder.Build();
         
         services.AddDbContext<TDbContext>((sp, builder) =>
         {
@@ -61,7 +61,7 @@ public static class ServiceExtensions
                 options.UseRelationalNulls(false);
                 // Each context keeps its own migrations history in its own schema, so contexts
                 // sharing a database do not see each other's migrations.
-                options.MigrationsHistoryTable("__EFMigrationsHistory", schemeName);
+                options.MigrationsHistoryTable(BaseDbContext.MigrationsHistoryTable, schemeName);
                 options.MigrationsAssembly(dbContextAssemblyName);
             });
 

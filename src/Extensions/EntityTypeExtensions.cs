@@ -24,12 +24,10 @@ public static class EntityTypeExtensions
 		builder.HasKey(key);
 	}
 
-	public static void HasTenantedPrimaryKey<TEntityKey, TEntity>(this EntityTypeBuilder<TEntity> modelBuilder)
+	public static void HasTenantedPrimaryKey<TEntityKey, TEntity>(this EntityTypeBuilder<TEntity> builder)
 		where TEntityKey : IEquatable<TEntityKey>, IComparable<TEntityKey>, ISpanFormattable, IUtf8SpanFormattable
 		where TEntity : class, IAbstractEntity<TEntityKey>, ITenantedEntity
 	{
-		var builder = modelBuilder;
-
 		Expression<Func<TEntity, object>> key = q => new { q.TenantId, q.Id };
 
 		builder.HasKey(key);
@@ -60,11 +58,10 @@ public static class EntityTypeExtensions
 		builder.HasKey(key);
 	}
 
-	public static void HasNullableTenantedPrimaryKey<TEntityKey, TEntity>(this EntityTypeBuilder<TEntity> modelBuilder)
+	public static void HasNullableTenantedPrimaryKey<TEntityKey, TEntity>(this EntityTypeBuilder<TEntity> builder)
 		where TEntityKey : IEquatable<TEntityKey>, IComparable<TEntityKey>, ISpanFormattable, IUtf8SpanFormattable
 		where TEntity : class, IAbstractEntity<TEntityKey>, INullableTenantedEntity
 	{
-		var builder = modelBuilder;
 		var param = Expression.Parameter(typeof(TEntity), "q");
 
 		var key = Expression.Lambda<Func<TEntity, object>>(
@@ -146,9 +143,7 @@ public static class EntityTypeExtensions
 
 			// Also treats a type as owned when more than half its properties are shadow properties
 			// with an underscore in the name, for example 3 of 5.
-			if (entityType.IsOwned() || shadowProperties.Count > entityType.GetProperties().Count() / 2) return true;
-
-			else return false;
+			return entityType.IsOwned() || shadowProperties.Count > entityType.GetProperties().Count() / 2;
 		}
 		catch
 		{
