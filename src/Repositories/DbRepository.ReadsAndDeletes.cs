@@ -58,7 +58,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
     /// </summary>
     public async ValueTask<TProjection> FindBy<TProjection>(Expression<Func<TEntity, TProjection>> selector, Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken) {
         var projection = await ExecuteInTransactionScope(async () => 
-                await DbSet.AsNoTracking().AsQueryable()
+                await DbSet.AsNoTracking()
                     .Where(predicate)
                     .Select(selector).FirstOrDefaultAsync(cancellationToken)
             , IsolationLevel.ReadCommitted, cancellationToken);

@@ -107,7 +107,6 @@ public abstract partial class DbRepository<
         CancellationToken cancellationToken = default)
     {
         return await DbSet.AsNoTracking()
-            .AsQueryable()
             .Where(q => q.Id.Equals(key))
             .Select(selector)
             .FirstOrDefaultAsync(cancellationToken);
@@ -119,7 +118,6 @@ public abstract partial class DbRepository<
         CancellationToken cancellationToken = default)
     {
         return await DbSet.AsNoTracking()
-                         .AsQueryable()
                          .Where(q => q.Id.Equals(key))
                          .Select(selector)
                          .FirstOrDefaultAsync(cancellationToken)
@@ -129,7 +127,6 @@ public abstract partial class DbRepository<
     public Task<TEntity?> TryGetAsReadonly(TEntityId key, CancellationToken cancellationToken = default)
     {
         return DbSet.AsNoTracking()
-            .AsQueryable()
             .Where(q => q.Id.Equals(key))
             .FirstOrDefaultAsync(cancellationToken);
     }
@@ -137,7 +134,6 @@ public abstract partial class DbRepository<
     public async Task<TEntity> GetAsReadonlyOrThrow(TEntityId key, CancellationToken cancellationToken = default)
     {
         return await DbSet.AsNoTracking()
-                         .AsQueryable()
                          .Where(q => q.Id.Equals(key))
                          .FirstOrDefaultAsync(cancellationToken)
                      ?? throw new Abstractions.Exceptions.MelnolioEntityNotFoundException(typeof(TEntity).Name, key.ToString());
@@ -150,7 +146,6 @@ public abstract partial class DbRepository<
         // either way.
         var keysSet = keys is IReadOnlyCollection<TEntityId> set ? set : keys.ToHashSet();
         return await DbSet.AsNoTracking()
-            .AsQueryable()
             .Where(q => keysSet.Contains(q.Id))
             .ToListAsync(cancellationToken);
     }
@@ -159,7 +154,7 @@ public abstract partial class DbRepository<
         KeySetPaginationQuery<TEntityId> query,
         CancellationToken cancellationToken = default)
     {
-        var q = DbSet.AsNoTracking().AsQueryable();
+        var q = DbSet.AsNoTracking();
 
         // A cursor equal to default counts as none, as NextCursor uses default for "no next page".
         if (query.LastSeenId is { } id && !id.Equals(default))

@@ -637,7 +637,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
         return await ExecuteInTransactionScope(
             async () =>
             {
-                TProjection? entity = await DbSet
+                TProjection? projection = await DbSet
                     .Where(entity => entity.Id.Equals(key))
                     .Select(selector)
                     .FirstOrDefaultAsync(cancellationToken)
@@ -645,7 +645,7 @@ public abstract partial class DbRepository<TDbContext, TEntityId, TEntity>
 
                 // A default projection, such as null or 0 for value types, counts as "not found"
                 // and throws as well.
-                return entity ?? throw new InvalidOperationException("Запись не найдена");
+                return projection ?? throw new InvalidOperationException("Запись не найдена");
             },
             IsolationLevel.ReadCommitted,
             cancellationToken
